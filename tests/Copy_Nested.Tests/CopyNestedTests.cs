@@ -65,10 +65,10 @@ namespace Copy_Nested.Tests
         {
             var conveyor = Define("CB6-3_1200",
                 new AttributeDefinition { Tag = Tag },
-                Nested(Define(Motor), 100, 0),
+                Nested(Define(Motor.ToUpper()), 100, 0),
                 Nested(Define(Vfd), 200, 50),
                 new Line(new Point3d(0, 0, 0), new Point3d(1000, 0, 0)) { Layer = "TELROLOR_BLK_DET_BELT" },
-                Nested(Define("TELROLOR_CBA_DET_BELT-END"), 1000, 0));
+                Nested(Define("telrolor_cba_det_belt-end"), 1000, 0));
             Insert(conveyor, Matrix3d.Identity, Des1);
             Insert(conveyor, new Matrix3d(new double[] { 0, -1, 0, 5000, 1, 0, 0, 2000, 0, 0, 1, 0, 0, 0, 0, 1 }), Des2);
 
@@ -77,7 +77,7 @@ namespace Copy_Nested.Tests
             Assert.Equal(new[]
             {
                 $"CB6-3_1200 (0,0,0) {Des1}", $"CB6-3_1200 (5000,2000,0) {Des2}",
-                $"{Motor} (100,0,0) {Des1}_M", $"{Motor} (5000,2100,0) {Des2}_M",
+                $"{Motor.ToUpper()} (100,0,0) {Des1}_M", $"{Motor.ToUpper()} (5000,2100,0) {Des2}_M",
                 $"{Vfd} (200,50,0) {Des1}_VFD", $"{Vfd} (4950,2200,0) {Des2}_VFD",
                 $"CB6-3_1200_BELT (0,0,0) {Des1}_BELT", $"CB6-3_1200_BELT (5000,2000,0) {Des2}_BELT",
             }, ModelSpace());

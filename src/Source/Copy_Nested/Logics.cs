@@ -102,7 +102,7 @@ namespace Copy_Nested
             var entities = new List<Entity>();
             var regexes  = new List<Regex>();
             
-            names.ToList().ForEach(x => regexes.Add(new Regex(x)));
+            names.ToList().ForEach(x => regexes.Add(new Regex(x, RegexOptions.IgnoreCase)));
             using (var trans = HostApplicationServices.WorkingDatabase.TransactionManager.StartTransaction())
             {
                 var btr = trans.GetObject(btrId, OpenMode.ForRead) as BlockTableRecord;
@@ -189,7 +189,7 @@ namespace Copy_Nested
         public static void RemoveNestedBlocks(ObjectId btrId, List<string> namePatterns)
         {
             var regexs = new List<Regex>();
-            namePatterns.ForEach(x => regexs.Add(new Regex(x))); 
+            namePatterns.ForEach(x => regexs.Add(new Regex(x, RegexOptions.IgnoreCase))); 
             
             using (var trans = HostApplicationServices.WorkingDatabase.TransactionManager.StartTransaction())
             {
