@@ -149,9 +149,9 @@ namespace Copy_Nested
                 var id        = blockToAttach.Item1;
                 var transform = blockToAttach.Item2;
                 
-                var hostTrans = Matrix_Handler.GetTransMatrix(hostId);
-                var extratran = hostTrans.PostMultiplyBy(transform);
-                var newRef    = Block_Handler.InsertBlockReference(id, extratran);
+                var hostTrans      = Matrix_Handler.GetTransMatrix(hostId);
+                var worldTransform = hostTrans.PostMultiplyBy(transform);
+                var newRef         = Block_Handler.InsertBlockReference(id, worldTransform);
 
                 foreach (var attribute in attributesToCopy)
                 {
